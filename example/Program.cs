@@ -1,5 +1,5 @@
-// The host's part, as the game and BepInEx do it: load the plug-in, build the catalogs and show
-// what a player would see of the load.
+// The host's part, as the game and BepInEx do it: load the plug-in, build the catalogs, show what a
+// player would see of the load, then play one short run with the equipment.
 using System;
 using System.Collections.Generic;
 using BearHoney;
@@ -29,3 +29,45 @@ Console.WriteLine($"Cooldown of {BearHoneyPlugin.HoneyEquipment.name}: {BearHone
 Console.WriteLine($"Tier of {BearHoneyPlugin.HoneyAffliction.name}: {BearHoneyPlugin.HoneyAffliction.tier}");
 List<string> entries = LogBookController.GetItemEntries().ConvertAll(i => i.name);
 Console.WriteLine("Logbook item entries: " + (entries.Count > 0 ? string.Join(", ", entries) : "(none)"));
+
+// A short run: the game's sound bank holds the tonic's sound, and a player on the host holds the
+// equipment.
+Util.soundBank.Add(BearHoneyPlugin.TonicUseSound);
+EquipmentSlot slot = Player.Create();
+CharacterBody body = slot.characterBody;
+
+void PrintStats(string when) => Console.WriteLine($"{when}: damage {body.damage:0.##}, attack speed {body.attackSpeed:0.##}, " +
+    $"move speed {body.moveSpeed:0.##}, regen {body.regen:0.##}, max health {body.maxHealth:0.##}, armor {body.armor:0.##}, shield {body.maxShield:0.##}");
+
+PrintStats("Before");
+Console.WriteLine("Use Bottled Honey: " + (slot.ExecuteIfReady() ? "used" : "refused"));
+PrintStats("During the buff");
+Console.WriteLine("Use it again at once: " + (slot.ExecuteIfReady() ? "used" : "refused (cooldown)"));
+Time.Simulate(BearHoneyPlugin.CfgBuffDuration.Value + 1f);
+Console.WriteLine($"After {Time.time:0.#}s: Honey Sickness x{body.inventory.GetItemCountEffective(BearHoneyPlugin.HoneyAffliction)}");
+PrintStats("After the buff");
+
+// A player on the host, as the game sets one up: a master with an inventory holding Bottled Honey,
+// and a body with its stats and an equipment slot.
+public static class Player
+{
+    public static EquipmentSlot Create()
+    {
+        GameObject masterObject = new GameObject("Player");
+        masterObject.AddComponent<CharacterMaster>();
+        masterObject.AddComponent<Inventory>().currentEquipment = BearHoneyPlugin.HoneyEquipment;
+        GameObject bodyObject = new GameObject("PlayerBody");
+        bodyObject.AddComponent<NetworkIdentity>();
+        CharacterBody body = bodyObject.AddComponent<CharacterBody>();
+        body.master = masterObject.GetComponent<CharacterMaster>();
+        body.baseDamage = 12f;
+        body.baseAttackSpeed = 1f;
+        body.baseMoveSpeed = 7f;
+        body.baseRegen = 2.5f;
+        body.baseMaxHealth = 110f;
+        body.baseArmor = 20f;
+        body.baseMaxShield = 100f;
+        body.RecalculateStats();
+        return bodyObject.AddComponent<EquipmentSlot>();
+    }
+}

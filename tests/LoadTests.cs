@@ -76,7 +76,7 @@ namespace BearHoney.Tests
         public void DestroyingThePluginUnsubscribesItsThreeHandlers()
         {
             BearHoneyPlugin plugin = Host.Load("[Affliction]\nAfflictionChance = 1\n");
-            EquipmentSlot slot = Host.Player();
+            EquipmentSlot slot = Player.Create();
             CharacterBody body = slot.characterBody;
             Assert.True(slot.ExecuteIfReady());
             Assert.Equal(12f * 1.3f, body.damage, 3);

@@ -49,7 +49,7 @@ namespace RoR2
         {
             pickupMessages.Add((master, pickup, count));
             PickupDef def = PickupCatalog.GetPickupDef(pickup.pickupIndex);
-            Console.WriteLine($"[Chat] {master.name} picked up {Language.GetString(def?.nameToken, "en")} ({count})");
+            Console.WriteLine($"[Chat] {master.gameObject.name} picked up {Language.GetString(def?.nameToken, "en")} ({count})");
         }
     }
 }
