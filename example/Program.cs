@@ -1,5 +1,6 @@
-// The host's part, as the game and BepInEx do it: load the plug-in, build the catalogs, show what a
-// player would see of the load, then play one short run with the equipment.
+// The host's part, as the game and BepInEx do it: put the game's assets in, load the plug-in, build
+// the catalogs, show what a player would see of the load and the pickup model, then play one short
+// run with the equipment.
 using System;
 using System.Collections.Generic;
 using BearHoney;
@@ -7,10 +8,12 @@ using BepInEx;
 using RoR2;
 using RoR2.UI.LogBook;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 
 Paths.ConfigPath = args.Length > 0 ? args[0] : "BepInEx/config";
 NetworkServer.active = true;
+GameAssets.Add();
 new GameObject("BepInEx_Manager").AddComponent<BearHoneyPlugin>();
 ContentManager.BuildCatalogs();
 
@@ -29,6 +32,18 @@ Console.WriteLine($"Cooldown of {BearHoneyPlugin.HoneyEquipment.name}: {BearHone
 Console.WriteLine($"Tier of {BearHoneyPlugin.HoneyAffliction.name}: {BearHoneyPlugin.HoneyAffliction.tier}");
 List<string> entries = LogBookController.GetItemEntries().ConvertAll(i => i.name);
 Console.WriteLine("Logbook item entries: " + (entries.Count > 0 ? string.Join(", ", entries) : "(none)"));
+
+GameObject model = BearHoneyPlugin.HoneyEquipment.pickupModelPrefab;
+Console.WriteLine("Pickup model: " + (model ? model.name : "(none)"));
+if (model)
+{
+    foreach (Transform part in model.transform)
+    {
+        Material material = part.GetComponent<MeshRenderer>().sharedMaterial;
+        Console.WriteLine($"  {part.gameObject.name}: {part.GetComponent<MeshFilter>().sharedMesh.vertices.Length} vertices, " +
+            $"colour {material.GetColor("_Color")}, emission {material.GetColor("_EmissionColor")}");
+    }
+}
 
 // A short run: the game's sound bank holds the tonic's sound, and a player on the host holds the
 // equipment.
@@ -69,5 +84,26 @@ public static class Player
         body.baseMaxShield = 100f;
         body.RecalculateStats();
         return bodyObject.AddComponent<EquipmentSlot>();
+    }
+}
+
+// The game's own assets that the plug-in loads, as placeholders: the fruit's pickup, whose material
+// is the template of the bottle's, and the tonic's pickup, the fallback model.
+public static class GameAssets
+{
+    public const string Fruit = "RoR2/Base/Fruit/PickupFruit.prefab";
+    public const string Tonic = "RoR2/Base/Tonic/PickupTonic.prefab";
+
+    public static void Add()
+    {
+        GameObject fruit = new GameObject("PickupFruit");
+        GameObject fruitMesh = new GameObject("mdlFruit");
+        fruitMesh.transform.SetParent(fruit.transform, false);
+        Material material = new Material(new Shader("Standard", "_Color", "_MainTex", "_Metallic", "_Glossiness", "_EmissionColor"));
+        material.name = "matFruit";
+        material.SetColor("_Color", new Color(0.8f, 0.25f, 0.2f));
+        fruitMesh.AddComponent<MeshRenderer>().sharedMaterial = material;
+        Addressables.ResourceLocator.Add(Fruit, fruit);
+        Addressables.ResourceLocator.Add(Tonic, new GameObject("PickupTonic"));
     }
 }

@@ -1,5 +1,6 @@
-// The host's part for the tests, as the example does it: a fresh game, the plug-in loaded with a
-// config file of the test's own, and the catalogs built. Players come from the example's Player.
+// The host's part for the tests, as the example does it: a fresh game (with the game's assets or
+// without), the plug-in loaded with a config file of the test's own, and the catalogs built.
+// Players and the game's assets come from the example.
 using System;
 using System.IO;
 using BearHoney;
@@ -17,9 +18,10 @@ namespace BearHoney.Tests
     {
         public static string ConfigFile => Path.Combine(Paths.ConfigPath, BearHoneyPlugin.PluginGuid + ".cfg");
 
-        public static BearHoneyPlugin Load(string config = null)
+        public static BearHoneyPlugin Load(string config = null, bool gameAssets = false)
         {
             ContentManager.NewGame();
+            if (gameAssets) GameAssets.Add();
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "BearHoneyTests", Guid.NewGuid().ToString("N"));
             if (config != null)
             {

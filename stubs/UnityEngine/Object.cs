@@ -122,7 +122,8 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Transform : Component
+    // (host) Enumerates its children, as in Unity.
+    public sealed class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> children = new List<Transform>();
         private Transform parent;
@@ -135,6 +136,8 @@ namespace UnityEngine
             parent = newParent;
             newParent?.children.Add(this);
         }
+
+        public IEnumerator GetEnumerator() => children.GetEnumerator();
     }
 
     public class MonoBehaviour : Component
