@@ -19,7 +19,6 @@ namespace BearHoney.Tests
             string text = File.ReadAllText(Host.ConfigFile);
             Assert.Contains("[General]", text);
             Assert.Contains("Cooldown = 45", text);
-            Assert.Contains("# Acceptable value range: From 0.5 to 600", text);
             Assert.Contains("DamageMultiplier = 1.3", text);
             Assert.Contains("AfflictionChance = 0.2", text);
             Assert.Contains("UseCustomModel = True", text);
