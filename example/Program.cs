@@ -17,23 +17,28 @@ GameAssets.Add();
 new GameObject("BepInEx_Manager").AddComponent<BearHoneyPlugin>();
 ContentManager.BuildCatalogs();
 
+EquipmentDef honey = BearHoneyPlugin.HoneyEquipment;
+ItemDef sickness = BearHoneyPlugin.HoneyAffliction;
 foreach (string language in new[] { "en", "zh-CN" })
 {
-    foreach (string prefix in new[] { "BEARHONEY_EQUIP", "BEARHONEY_AFF" })
+    foreach ((string name, string pickup, string description, string lore) in new[]
     {
-        Console.WriteLine($"--- {language} {prefix}");
-        foreach (string part in new[] { "NAME", "PICKUP", "DESC", "LORE" })
-        {
-            Console.WriteLine($"{part}: {Language.GetString(prefix + "_" + part, language)}");
-        }
+        (honey.nameToken, honey.pickupToken, honey.descriptionToken, honey.loreToken),
+        (sickness.nameToken, sickness.pickupToken, sickness.descriptionToken, sickness.loreToken),
+    })
+    {
+        Console.WriteLine($"--- [{language}] {Language.GetString(name, language)}");
+        Console.WriteLine("Pickup: " + Language.GetString(pickup, language));
+        Console.WriteLine("Description: " + Language.GetString(description, language));
+        Console.WriteLine("Lore: " + Language.GetString(lore, language));
     }
 }
-Console.WriteLine($"Cooldown of {BearHoneyPlugin.HoneyEquipment.name}: {BearHoneyPlugin.HoneyEquipment.cooldown}s");
-Console.WriteLine($"Tier of {BearHoneyPlugin.HoneyAffliction.name}: {BearHoneyPlugin.HoneyAffliction.tier}");
+Console.WriteLine($"Cooldown of {honey.name}: {honey.cooldown}s");
+Console.WriteLine($"Tier of {sickness.name}: {sickness.tier}");
 List<string> entries = LogBookController.GetItemEntries().ConvertAll(i => i.name);
 Console.WriteLine("Logbook item entries: " + (entries.Count > 0 ? string.Join(", ", entries) : "(none)"));
 
-GameObject model = BearHoneyPlugin.HoneyEquipment.pickupModelPrefab;
+GameObject model = honey.pickupModelPrefab;
 Console.WriteLine("Pickup model: " + (model ? model.name : "(none)"));
 if (model)
 {
@@ -59,7 +64,7 @@ Console.WriteLine("Use Bottled Honey: " + (slot.ExecuteIfReady() ? "used" : "ref
 PrintStats("During the buff");
 Console.WriteLine("Use it again at once: " + (slot.ExecuteIfReady() ? "used" : "refused (cooldown)"));
 Time.Simulate(BearHoneyPlugin.CfgBuffDuration.Value + 1f);
-Console.WriteLine($"After {Time.time:0.#}s: Honey Sickness x{body.inventory.GetItemCountEffective(BearHoneyPlugin.HoneyAffliction)}");
+Console.WriteLine($"After {Time.time:0.#}s: Honey Sickness x{body.inventory.GetItemCountEffective(sickness)}");
 PrintStats("After the buff");
 
 // A player on the host, as the game sets one up: a master with an inventory holding Bottled Honey,
