@@ -544,9 +544,9 @@ namespace BearHoney
             // Out-of-range position indices produce a vertex at the origin instead of throwing, so
             // a bad face still loads.
             vertices.Add(p >= 0 && p < positions.Count ? positions[p] : Vector3.zero);
-            // A missing normal index stores Vector3.up, which keeps vertexNormals the same length
-            // as vertices so the count check in Load passes.
-            vertexNormals.Add(n >= 0 && n < normals.Count ? normals[n] : Vector3.up);
+            // A missing normal index stores nothing, so vertexNormals falls short of vertices and
+            // Load recalculates the normals instead.
+            if (n >= 0 && n < normals.Count) vertexNormals.Add(normals[n]);
             lookup[key] = created;
             return created;
         }

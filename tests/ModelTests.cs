@@ -1,6 +1,10 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using BearHoney;
+using HarmonyLib;
 using RoR2;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -76,6 +80,38 @@ namespace BearHoney.Tests
 
             Assert.Null(BearHoneyPlugin.HoneyEquipment.pickupModelPrefab);
             Assert.Null(PickupDisplay());
+        }
+
+        // Stands one triangle with no normal indices in for every model part, as exported art may
+        // have it.
+        private static bool PartWithoutNormals(string name, ref Stream __result)
+        {
+            if (!name.StartsWith("BearHoney.assets.model.")) return true;
+            __result = new MemoryStream(Encoding.ASCII.GetBytes("v 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\n"));
+            return false;
+        }
+
+        [Fact]
+        public void ModelPartsWithoutNormalsGetThemRecalculatedFromTheirFaces()
+        {
+            Host.Load();
+            Harmony harmony = new Harmony("tests.model");
+            harmony.Patch(typeof(BearHoneyPlugin).Assembly.GetType().GetMethod("GetManifestResourceStream", new[] { typeof(string) }),
+                prefix: new HarmonyMethod(typeof(ModelTests).GetMethod(nameof(PartWithoutNormals), BindingFlags.Static | BindingFlags.NonPublic)));
+            try
+            {
+                GameAssets.Add();
+                Time.Simulate(1f);
+            }
+            finally
+            {
+                harmony.UnpatchAll("tests.model");
+            }
+
+            Mesh body = BearHoneyPlugin.HoneyEquipment.pickupModelPrefab.transform.Cast<Transform>().First().GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal(6, body.vertices.Length);
+            Assert.Equal(new Vector3(0f, 0f, 1f), body.normals[0]);
+            Assert.Equal(new Vector3(0f, 0f, -1f), body.normals[3]);
         }
 
         [Fact]

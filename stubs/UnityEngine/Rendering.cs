@@ -9,11 +9,11 @@ namespace UnityEngine
     {
         private Vector2[] uvs = new Vector2[0];
         private Color[] colors = new Color[0];
-        internal Vector3[] normals = new Vector3[0];
         internal Vector3[] tangents = new Vector3[0];
 
         public Vector3[] vertices { get; private set; } = new Vector3[0];
         public int[] triangles { get; private set; } = new int[0];
+        public Vector3[] normals { get; private set; } = new Vector3[0];
         public Bounds bounds { get; private set; }
 
         public void SetVertices(List<Vector3> list) => vertices = list.ToArray();
