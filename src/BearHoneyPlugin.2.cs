@@ -822,11 +822,13 @@ namespace BearHoney
         private System.Collections.IEnumerator LoadPickupModelRoutine()
         {
             GameObject prefab = null;
+            // A requested custom model keeps the retry going past a fallback until it is built.
+            bool needModel = CfgUseCustomModel != null && CfgUseCustomModel.Value;
             // 240 attempts at 0.5 s apart means retrying for about 120 seconds before giving up.
-            for (int i = 0; i < 240 && !prefab; i++)
+            for (int i = 0; i < 240 && (!prefab || (needModel && !_customModel)); i++)
             {
                 prefab = ResolvePickupModel();
-                if (!prefab)
+                if (!prefab || (needModel && !_customModel))
                 {
                     yield return new WaitForSeconds(0.5f);
                 }
