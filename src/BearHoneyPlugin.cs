@@ -433,15 +433,15 @@ namespace BearHoney
             // Recalculation can run for a body that is being destroyed.
             if (!body) return;
 
-            bool hasRemedy = HoneyBuff && body.HasBuff(HoneyBuff);
-            if (!hasRemedy)
+            bool hasBuff = HoneyBuff && body.HasBuff(HoneyBuff);
+            if (!hasBuff)
             {
                 // Dropping the record once the buff is gone means the next activation's first
                 // recalculation subtracts nothing.
                 ShieldBonusCache.Remove(body);
             }
 
-            if (hasRemedy)
+            if (hasBuff)
             {
                 args.damageTotalMult       *= CfgDamageMult.Value;
                 args.attackSpeedTotalMult  *= CfgAttackSpeedMult.Value;
@@ -551,26 +551,26 @@ namespace BearHoney
             PlayTonicUseSound(body);
 
             // 概率基础值 + 幸运调整后的实际概率（仅用于日志）
-            float finalChance = Mathf.Clamp01(CfgAfflictionChance.Value);
-            float baseChancePercent = finalChance * 100f;
+            float baseChance = Mathf.Clamp01(CfgAfflictionChance.Value);
+            float baseChancePercent = baseChance * 100f;
 
             // 角色幸运（master.luck，无 master 时为 0）
             float luck = body.master ? body.master.luck : 0f;
-            float effectiveChancePercent = GetEffectiveChancePercent(finalChance, luck);
+            float effectiveChancePercent = GetEffectiveChancePercent(baseChance, luck);
 
             // A roll is only made once the item has a catalog index, because before that no stack
             // could be granted.
             bool affItemReady = HoneyAffliction && HoneyAffliction.itemIndex != ItemIndex.None;
 
             // 以「未命中」的概率投一次，幸运由 Util.CheckRoll 处理
-            bool luckyMiss = affItemReady
+            bool afflictionHit = affItemReady
                 && !Util.CheckRoll(100f - baseChancePercent, body.master);
 
             if (!affItemReady)
             {
                 UnityEngine.Debug.LogWarning("[BearHoney] 副作用物品尚未就绪（itemIndex=None），本次不记录层数。");
             }
-            else if (luckyMiss)
+            else if (afflictionHit)
             {
                 HoneyTracker tracker = EnsureTracker(body);
                 if (tracker)
