@@ -417,9 +417,9 @@ namespace BearHoney
         private static string Fmt(float v)
         {
             // 整数直接显示整数
-            if (Math.Abs(v - UnityEngine.Mathf.Round(v)) < 0.001f)
+            if (Math.Abs(v - Mathf.Round(v)) < 0.001f)
             {
-                return UnityEngine.Mathf.RoundToInt(v).ToString();
+                return Mathf.RoundToInt(v).ToString();
             }
             // 否则保留最多 2 位小数，并去掉尾随的 0
             return v.ToString("0.##");
@@ -457,12 +457,11 @@ namespace BearHoney
             else
             {
                 // 增益结束：副作用让所有属性下降
-                ItemDef affliction = HoneyAffliction;
                 // Before the item catalog assigns an index, no stacks can be counted and no
                 // penalty applies.
-                if (affliction && body.inventory && affliction.itemIndex != ItemIndex.None)
+                if (HoneyAffliction && body.inventory && HoneyAffliction.itemIndex != ItemIndex.None)
                 {
-                    int stacks = body.inventory.GetItemCountEffective(affliction);
+                    int stacks = body.inventory.GetItemCountEffective(HoneyAffliction);
                     if (stacks > 0)
                     {
                         // The penalty compounds per stack rather than adding up. Example with 0.95
@@ -758,12 +757,12 @@ namespace BearHoney
         }
 
         /// <summary>程序化生成的 3D 拾取模型缓存</summary>
-        private static UnityEngine.GameObject _customModel;
+        private static GameObject _customModel;
         private static bool _builtModelLogged;
         private static bool _customModelFailed;
-        private static UnityEngine.Material _templateMaterial;
+        private static Material _templateMaterial;
 
-        private static UnityEngine.GameObject TryBuildCustomModel()
+        private static GameObject TryBuildCustomModel()
         {
             if (_customModel) return _customModel;
             // After one real build failure the custom model is never retried, and the retry loop
@@ -772,7 +771,7 @@ namespace BearHoney
 
             try
             {
-                UnityEngine.Material template = LoadMaterialTemplate();
+                Material template = LoadMaterialTemplate();
                 // A missing template does not set the failure flag, so the retry coroutine can try
                 // again once assets load.
                 if (!template)
@@ -805,7 +804,7 @@ namespace BearHoney
             return _customModel;
         }
 
-        private static UnityEngine.Material LoadMaterialTemplate()
+        private static Material LoadMaterialTemplate()
         {
             if (_templateMaterial) return _templateMaterial;
 
@@ -815,7 +814,7 @@ namespace BearHoney
                 // later addresses are not loaded.
                 for (int i = 0; i < MaterialTemplateAddresses.Length && !_templateMaterial; i++)
                 {
-                    UnityEngine.GameObject tpl = null;
+                    GameObject tpl = null;
                     try
                     {
                         tpl = Addressables.LoadAssetAsync<GameObject>(MaterialTemplateAddresses[i]).WaitForCompletion();
@@ -828,7 +827,7 @@ namespace BearHoney
                     }
                     if (!tpl) continue;
 
-                    UnityEngine.MeshRenderer mr = tpl.GetComponentInChildren<UnityEngine.MeshRenderer>();
+                    MeshRenderer mr = tpl.GetComponentInChildren<MeshRenderer>();
                     if (mr && mr.sharedMaterial)
                     {
                         _templateMaterial = mr.sharedMaterial;
