@@ -452,7 +452,7 @@ namespace BearHoney
             Vector3[] originalPositions = vertices.ToArray();
             vertices.AddRange(originalPositions);
             // The back copies take negated normals only when every front vertex has a normal.
-            // Otherwise the counts differ at line 440 and normals are recalculated instead.
+            // Otherwise the counts differ below and normals are recalculated instead.
             if (vertexNormals.Count == originalCount)
             {
                 Vector3[] originalNormals = vertexNormals.ToArray();
